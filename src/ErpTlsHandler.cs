@@ -111,7 +111,7 @@ namespace Fenvizo.ErpTls
                 if (usingConnectProxy) {
                     // DnsSafeHost drops the brackets of an IPv6 literal, so they are added back
                     // for the CONNECT authority, as in "[::1]:443".
-                    string target = origin.HostNameType == UriHostNameType.IPv6 ? "[" + origin.Host + "]:" + origin.Port.ToString() : origin.DnsSafeHost + ":" + origin.Port.ToString();
+                    string target = origin.HostNameType == UriHostNameType.IPv6 ? "[" + origin.DnsSafeHost + "]:" + origin.Port.ToString() : origin.DnsSafeHost + ":" + origin.Port.ToString();
                     byte[] connect = Encoding.ASCII.GetBytes("CONNECT " + target + " HTTP/1.1\r\nHost: " + target + "\r\n\r\n"); net.Write(connect, 0, connect.Length);
                     // All proxy reply lines share one 16 KiB budget. The status line must read
                     // like "HTTP/1.1 200 Connection established", and its second space-separated
