@@ -63,7 +63,7 @@ namespace Fenvizo.ErpTls.Tests
         [Fact]
         public async Task Head_returns_status_and_headers_without_reading_a_body()
         {
-            var (response, seen) = await Send("https://localhost:{0}/", "HEAD", "https://localhost:{0}/", "HTTP/1.1 200 OK\r\nContent-Length: 42\r\n\r\n");
+            var (response, _) = await Send("https://localhost:{0}/", "HEAD", "https://localhost:{0}/", "HTTP/1.1 200 OK\r\nContent-Length: 42\r\n\r\n");
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal(42, response.Content.Headers.ContentLength);
             Assert.Empty(await response.Content.ReadAsByteArrayAsync());
