@@ -30,7 +30,7 @@ namespace Fenvizo.ErpTls.Tests
             return (response, await seen);
         }
 
-        private static Task<HttpResponseMessage> Get(string origin) => new HttpClient(new ErpTlsHandler(origin)).GetAsync(origin);
+        private static Task<HttpResponseMessage> Get(string origin, CancellationToken cancel = default) => new HttpClient(new ErpTlsHandler(origin)).GetAsync(origin, cancel);
 
         [Theory]
         [InlineData("http://localhost/")]
@@ -162,7 +162,7 @@ namespace Fenvizo.ErpTls.Tests
         {
             using var listener = Harness.Listen(); var origin = "https://localhost:" + listener.Port() + "/";
             using var cancel = new CancellationTokenSource(500); var clock = Stopwatch.StartNew();
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new HttpClient(new ErpTlsHandler(origin)).GetAsync(origin, cancel.Token));
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Get(origin, cancel.Token));
             Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10), "took " + clock.Elapsed);
         }
     }
