@@ -104,8 +104,8 @@ namespace Fenvizo.ErpTls
                 var proxyConfig = WebRequest.DefaultWebProxy; Uri proxy = proxyConfig == null || proxyConfig.IsBypassed(origin) ? origin : proxyConfig.GetProxy(origin);
                 bool usingConnectProxy = proxy != null && proxy != origin;
                 if (usingConnectProxy && (proxy.Scheme != "http" || proxy.UserInfo != "")) throw new InvalidOperationException("ERP TLS: only an unauthenticated HTTP CONNECT proxy is supported");
-                // The 25-second socket timeouts apply to each single read or write, below the
-                // 20-second handshake limit and the 45-second overall deadline.
+                // The 25-second socket timeouts apply to each single read or write, above the
+                // 20-second handshake limit and below the 45-second overall deadline.
                 socket.Connect(usingConnectProxy ? proxy.DnsSafeHost : origin.DnsSafeHost, usingConnectProxy ? proxy.Port : origin.Port); socket.ReceiveTimeout = 25000; socket.SendTimeout = 25000;
                 Stream net = socket.GetStream();
                 if (usingConnectProxy) {
